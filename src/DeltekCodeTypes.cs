@@ -84,3 +84,136 @@ namespace ConnectorDeltek
 		public const string PROJECT_BILLING_CONTACT = "Billing Contact";
 	}
 }
+namespace ConnectorDeltek
+{
+	/// <summary>
+	/// One entry of a custom dropdown: the code stored on a record and the text shown for it.
+	/// </summary>
+	public class DropdownValue
+	{
+		public string Code { get; set; }
+		public string Value { get; set; }
+	}
+
+	/// <summary>
+	/// Records as the Deltek API returns them. A field that a filter matches carries the name in
+	/// FilterFields, so the filter and the field are one.
+	/// </summary>
+	public class EmployeeContact
+	{
+		[JsonProperty(FilterFields.EMPLOYEE_ID)]
+		public string Id { get; set; }
+		public string FirstName { get; set; }
+		public string LastName { get; set; }
+		[JsonProperty(FilterFields.EMPLOYEE_EMAIL)]
+		public string Email { get; set; }
+		public string Title { get; set; }
+		public string Salutation { get; set; }
+		public string Status { get; set; }
+		public string WorkPhone { get; set; }
+		public string MobilePhone { get; set; }
+		public DateTime? HireDate { get; set; }
+		public string SupervisorId { get; set; }
+		public string Address1 { get; set; }
+		public string Address2 { get; set; }
+		public string City { get; set; }
+		public string State { get; set; }
+		public string ZipCode { get; set; }
+		public string Country { get; set; }
+	}
+
+	public class ExternalContact
+	{
+		[JsonProperty(FilterFields.CONTACT_ID)]
+		public string Id { get; set; }
+		[JsonProperty(FilterFields.CLIENT_ID)]
+		public string ClientId { get; set; }
+		public string FirstName { get; set; }
+		public string LastName { get; set; }
+		public string PreferredName { get; set; }
+		[JsonProperty(FilterFields.CONTACT_EMAIL)]
+		public string Email { get; set; }
+		public string Title { get; set; }
+		public string Salutation { get; set; }
+		public string Status { get; set; }
+		public string Phone { get; set; }
+		public string Address1 { get; set; }
+		public string Address2 { get; set; }
+		public string City { get; set; }
+		public string State { get; set; }
+		public string ZipCode { get; set; }
+		public string Country { get; set; }
+	}
+
+	/// <summary>
+	/// A firm. Owner holds the id of the employee who owns it.
+	/// </summary>
+	public class Client
+	{
+		[JsonProperty(FilterFields.CLIENT_ID)]
+		public string Id { get; set; }
+		[JsonProperty(FilterFields.CLIENT_NAME)]
+		public string Name { get; set; }
+		public string Status { get; set; }
+		public string Website { get; set; }
+		public string Owner { get; set; }
+		public string PrimaryEmail { get; set; }
+		public string PrimaryPhone { get; set; }
+		public string PrimaryAddress1 { get; set; }
+		public string PrimaryAddress2 { get; set; }
+		public string PrimaryCity { get; set; }
+		public string PrimaryState { get; set; }
+		public string PrimaryZip { get; set; }
+		public string PrimaryCountry { get; set; }
+		public string BillingEmail { get; set; }
+		public string BillingPhone { get; set; }
+		public string BillingAddress1 { get; set; }
+		public string BillingAddress2 { get; set; }
+		public string BillingCity { get; set; }
+		public string BillingState { get; set; }
+		public string BillingZip { get; set; }
+		public string BillingCountry { get; set; }
+		public string PaymentEmail { get; set; }
+		public string PaymentPhone { get; set; }
+		public string PaymentAddress1 { get; set; }
+		public string PaymentAddress2 { get; set; }
+		public string PaymentCity { get; set; }
+		public string PaymentState { get; set; }
+		public string PaymentZip { get; set; }
+		public string PaymentCountry { get; set; }
+	}
+
+	/// <summary>
+	/// A project, shown to users as a job. Dates are kept as the API's text and parsed by
+	/// MappingHelper.GetDate; the role and client fields hold ids of other records.
+	/// </summary>
+	public class Project
+	{
+		public string Id { get; set; }
+		[JsonProperty(FilterFields.PROJECT_NUMBER)]
+		public string ProjectNumber { get; set; }
+		public string Name { get; set; }
+		public string LongName { get; set; }
+		public string Memo { get; set; }
+		public string Status { get; set; }
+		public string Stage { get; set; }
+		public string ProjectType { get; set; }
+		public string StartDate { get; set; }
+		public string EndDate { get; set; }
+		public string EstimatedCompletionDate { get; set; }
+		public string ActualCompletionDate { get; set; }
+		public string Address1 { get; set; }
+		public string Address2 { get; set; }
+		public string City { get; set; }
+		public string State { get; set; }
+		public string Zip { get; set; }
+		public string Country { get; set; }
+		public string ProjectManagerId { get; set; }
+		public string PrincipalId { get; set; }
+		public string SupervisorId { get; set; }
+		[JsonProperty(FilterFields.CLIENT_ID)]
+		public string ClientId { get; set; }
+		public string BillingClientId { get; set; }
+		public string BillingContactId { get; set; }
+	}
+}
