@@ -739,7 +739,7 @@ namespace ConnectorDeltek
                     if (employee.HireDate.HasValue)
                     {
                         var hire_date = DateTime.SpecifyKind(employee.HireDate.Value, DateTimeKind.Local);
-                        CreateAttrib("Employee Hire Date", hire_date);
+                        person.Attributes.Add(CreateAttrib("Employee Hire Date", hire_date));
                     }
 
                     // A supervisor already loaded is linked at once; otherwise the pair is
