@@ -834,6 +834,9 @@ namespace ConnectorDeltek
                 foreach (var (contact, data) in contacts)
                 {
                     if (string.IsNullOrWhiteSpace(contact?.FirstName) || string.IsNullOrWhiteSpace(contact.LastName)) { continue; }
+                    // A test-mode run can read a contact twice, by email and among its company's
+                    // contacts; the one already read is kept.
+                    if (_external_contacts.ContainsKey(contact.Id)) { continue; }
 
                     Contact person = new Contact();
                     person.FirstName = contact.FirstName;
