@@ -193,6 +193,7 @@ namespace ConnectorDeltek
                 ImportProjects(service, "WBSNumber", number);
             }
             _logger.LogMessage("Import projects finished", LogLevel.Info);
+            LoadEntityCustomFields();
 
             foreach (var e in _employees)
             {
