@@ -1,3 +1,4 @@
+using ConnectorDeltek.Example;
 using Contracts.Data;
 using Contracts.Data.ImportModel;
 using SynergyServerScripting.Connectors;
@@ -31,12 +32,10 @@ namespace ConnectorDeltek.Tests
         [Fact]
         public void LicenceDetailAsksTheHostForTheConnectorsLicence()
         {
-            using (var api = new SampleApi())
-            {
-                var licence = api.Engine(ConnectorRunType.Scheduled).GetLicenseDetail();
-                Assert.True(licence.RequiresLicense);
-                Assert.Equal(new Guid("AD2502C5-A8FF-40EC-ABCE-A89D9320A075"), licence.ConnectorLicenseId);
-            }
+            var licence = ConnectorFile.Load("connector.json").CreateEngine(new ListLogger(), ConnectorRunType.Scheduled).GetLicenseDetail();
+
+            Assert.True(licence.RequiresLicense);
+            Assert.Equal(new Guid("AD2502C5-A8FF-40EC-ABCE-A89D9320A075"), licence.ConnectorLicenseId);
         }
 
         [Fact]
