@@ -75,10 +75,11 @@ namespace ConnectorDeltek
                 // Manual runs fetch only the test-mode selections.
                 if (_connector_run_type != ConnectorRunType.Manual)
                 {
+                    // The timestamp is taken before the import starts, so a project changed
+                    // during the run is fetched again next time.
+                    var import_started = DateTime.UtcNow;
                     PerformFullImport(service);
-                    // The timestamp is taken after the import finishes, so a project changed
-                    // during the run may be fetched again next time.
-                    LastUpdatedDateTime = DateTime.UtcNow;
+                    LastUpdatedDateTime = import_started;
                 }
                 else
                 {

@@ -48,6 +48,12 @@ namespace ConnectorDeltek.Tests
     {
         public List<(string, LogLevel)> Messages { get; } = new List<(string, LogLevel)>();
 
-        public void LogMessage(string message, LogLevel level) => Messages.Add((message, level));
+        public Action<string> OnMessage { get; set; }
+
+        public void LogMessage(string message, LogLevel level)
+        {
+            Messages.Add((message, level));
+            OnMessage?.Invoke(message);
+        }
     }
 }

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using SynergyServerScripting.Connectors;
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 using static ConnectorDeltek.Tests.SampleApi;
 
@@ -45,6 +46,29 @@ namespace ConnectorDeltek.Tests
                 Assert.Equal(new[] { "1001" }, JobNumbers(ImportAfterRun(api, 5)));
                 api.Set("Only import jobs created/updated in the last (X) number of days", "5");
                 Assert.Equal(new[] { "1001" }, JobNumbers(ImportAfterRun(api, 20)));
+            }
+        }
+
+        [Fact]
+        public void AJobChangedAfterItsPageWasReadIsFetchedByTheNextRun()
+        {
+            JObject served = null;
+            using (var api = new SampleApi(data => served = data))
+            {
+                // Job 1002 changes once its page is read, in a later second than the run's start.
+                api.Logger.OnMessage = message =>
+                {
+                    if (message != "Import projects finished") { return; }
+                    Thread.Sleep(1010 - DateTime.UtcNow.Millisecond);
+                    served["project"][1]["ModDate"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss");
+                };
+                var engine = api.Engine(ConnectorRunType.Scheduled);
+                engine.ExtractData();
+                api.Logger.OnMessage = null;
+
+                var next = api.Engine(ConnectorRunType.Scheduled);
+                next.RequiredServerSettings = engine.RequiredServerSettings;
+                Assert.Equal(new[] { "1002" }, JobNumbers(next.ExtractData()));
             }
         }
 
