@@ -53,14 +53,15 @@ namespace ConnectorDeltek
 
             _logger.LogMessage("Getting new token", LogLevel.Info);
 
+            var refresh = !string.IsNullOrWhiteSpace(_refresh_token);
             try
             {
                 // A refresh is tried only when an earlier sign-in stored a refresh token; if it
-                // fails for any reason, a fresh password sign-in follows, and an error from that
-                // one reaches the caller.
-                GetToken(url, !string.IsNullOrWhiteSpace(_refresh_token));
+                // fails for any reason, a fresh password sign-in follows. An error from a
+                // password sign-in reaches the caller.
+                GetToken(url, refresh);
             }
-            catch (Exception e)
+            catch (Exception e) when (refresh)
             {
                 _logger.LogMessage($"Error refreshing token: {e.Message}, attempting to generate a new one.", LogLevel.Info);
 
