@@ -605,7 +605,7 @@ namespace ConnectorDeltek
 
             if (!string.IsNullOrWhiteSpace(manual_filter_name) && !string.IsNullOrWhiteSpace(manual_filter_value))
             {
-                filter += $"&filterHash[{idx}][name]={manual_filter_name}&filterHash[{idx}][value]={manual_filter_value}";
+                filter += $"&filterHash[{idx}][name]={manual_filter_name}&filterHash[{idx}][value]={Uri.EscapeDataString(manual_filter_value)}";
                 idx++;
             }
 
@@ -708,7 +708,7 @@ namespace ConnectorDeltek
             // employee is paged.
             if (!string.IsNullOrWhiteSpace(filter_name) && !string.IsNullOrWhiteSpace(filter_value))
             {
-                endpoint += $"?filterHash[0][name]={filter_name}&filterHash[0][value]={filter_value}";
+                endpoint += $"?filterHash[0][name]={filter_name}&filterHash[0][value]={Uri.EscapeDataString(filter_value)}";
             }
 
             int page = 1;
@@ -807,7 +807,7 @@ namespace ConnectorDeltek
         }
 
         /// <summary>
-        /// Same guards as employee import. Filter values go into the query string unescaped.
+        /// Same guards as employee import. Filter values are escaped for the query string.
         /// </summary>
         private void ImportExternalContacts(APIService service, string filter_name = null, string filter_value = null)
         {
@@ -824,7 +824,7 @@ namespace ConnectorDeltek
             var endpoint = "/contact";
             if (!string.IsNullOrWhiteSpace(filter_name) && !string.IsNullOrWhiteSpace(filter_value))
             {
-                endpoint += $"?filterHash[0][name]={filter_name}&filterHash[0][value]={filter_value}";
+                endpoint += $"?filterHash[0][name]={filter_name}&filterHash[0][value]={Uri.EscapeDataString(filter_value)}";
             }
 
             int page = 1;
@@ -921,7 +921,7 @@ namespace ConnectorDeltek
             var endpoint = "/firm";
             if (!string.IsNullOrWhiteSpace(filter_name) && !string.IsNullOrWhiteSpace(filter_value))
             {
-                endpoint += $"?filterHash[0][name]={filter_name}&filterHash[0][value]={filter_value}";
+                endpoint += $"?filterHash[0][name]={filter_name}&filterHash[0][value]={Uri.EscapeDataString(filter_value)}";
             }
 
             int page = 1;
