@@ -933,6 +933,8 @@ namespace ConnectorDeltek
                 foreach (var (client, data) in clients)
                 {
                     if (string.IsNullOrWhiteSpace(client?.Name)) { continue; }
+                    // A firm read a second time, e.g. on a later page, keeps its first copy.
+                    if (_companies.ContainsKey(client.Id)) { continue; }
 
                     var mapped_status = MappingHelper.GetStatusMessage(client.Status);
 
