@@ -7,10 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Token = System.String;
-using Header = System.String;
-using Value  = System.String;
-using FormBuilder = System.Collections.Generic.Dictionary<System.String, System.String>;
 using static ConnectorDeltek.MappingHelper;
 
 namespace ConnectorDeltek
@@ -26,8 +22,8 @@ namespace ConnectorDeltek
         private readonly ILogger _logger;
 
         private DateTime _expiry_time;
-        private Token _refresh_token;
-        private Token _token;
+        private string _refresh_token;
+        private string _token;
         private HttpClient _client;
 
         public APIService(AuthDetails auth_details, Uri base_url, ILogger logger)
@@ -80,7 +76,7 @@ namespace ConnectorDeltek
 
             // Construct request body
 
-            var body = new FormBuilder()
+            var body = new Dictionary<string, string>()
             {
                 { "Username", _auth_details.Username},
                 { "Password", _auth_details.Password },
