@@ -8,7 +8,6 @@ using Attribute = Contracts.Data.ImportModel.Attribute;
 using DeltekProject = ConnectorDeltek.Project;
 using ImportProject = Contracts.Data.ImportModel.Project;
 using Newtonsoft.Json.Linq;
-using ConnectorDeltek;
 using System.Text.RegularExpressions;
 
 namespace ConnectorDeltek
@@ -459,8 +458,7 @@ namespace ConnectorDeltek
 
         private bool IsSourceFieldMapped(string source_field)
         {
-            var is_mapped = _connector_instance?.mappings != null && _connector_instance.mappings.Any(m => m.source_field == source_field);
-            return is_mapped;
+            return _connector_instance?.mappings != null && _connector_instance.mappings.Any(m => m.source_field == source_field);
         }
 
         /// <summary>
@@ -488,8 +486,7 @@ namespace ConnectorDeltek
                    && m.attributeid != null
                 select f;
 
-            var are_mapped = mapped_default_mappings.Any();
-            return are_mapped;
+            return mapped_default_mappings.Any();
         }
 
         private List<Attribute> GetAttributesFromCustomFields(JToken data, List<CustomFieldItem> fields, AttributedImportEntity entity, MappingHelper.DeltekEntityType entity_type, APIService service)
@@ -575,7 +572,6 @@ namespace ConnectorDeltek
             foreach (var staff in associated_contacts)
             {
                 var id = staff.Item1;
-                var contact = staff.Item2;
                 if (_external_contacts.TryGetValue(id, out var external_contact))
                 {
                     _associated_external_contacts[id] = external_contact;
@@ -772,7 +768,7 @@ namespace ConnectorDeltek
                         person.Attributes.Add(CreateAttrib("Contact Address", address));
                     }
                     // Matched first by the mapped Deltek Contact ID attribute, then by email.
-                    person.IdentifyByAttribute(ResolveMappedAttrib((AttributedImportEntity)person, "Deltek Contact ID"));
+                    person.IdentifyByAttribute(ResolveMappedAttrib(person, "Deltek Contact ID"));
                     person.IdentifyByProperty("Email");
 
                     //Custom fields
@@ -883,7 +879,7 @@ namespace ConnectorDeltek
                         }
                     }
 
-                    person.IdentifyByAttribute(ResolveMappedAttrib((AttributedImportEntity)person, "Deltek Contact ID"));
+                    person.IdentifyByAttribute(ResolveMappedAttrib(person, "Deltek Contact ID"));
                     person.IdentifyByProperty("Email");
 
                     if (_custom_fields.TryGetValue(MappingHelper.DeltekEntityType.Contact, out var fields) && fields.Any())
@@ -1012,7 +1008,7 @@ namespace ConnectorDeltek
                     }
 
                     // Matched first by the mapped Deltek Company ID attribute, then by name.
-                    entity.IdentifyByAttribute(ResolveMappedAttrib((AttributedImportEntity)entity, "Deltek Company ID"));
+                    entity.IdentifyByAttribute(ResolveMappedAttrib(entity, "Deltek Company ID"));
                     entity.IdentifyByProperty("Name");
 
                     if (_custom_fields.TryGetValue(MappingHelper.DeltekEntityType.Company, out var fields) && fields.Any())
@@ -1256,8 +1252,8 @@ namespace ConnectorDeltek
 
                     // Projects are identified first by Deltek Job ID, then by the configured
                     // identifier column, which defaults to "Job Number".
-                    wbs1.IdentifyByAttribute(ResolveMappedAttrib((AttributedImportEntity)wbs1, "Deltek Job ID"));
-                    wbs1.IdentifyByAttribute(ResolveMappedAttrib((AttributedImportEntity)wbs1, job_identifier_column));
+                    wbs1.IdentifyByAttribute(ResolveMappedAttrib(wbs1, "Deltek Job ID"));
+                    wbs1.IdentifyByAttribute(ResolveMappedAttrib(wbs1, job_identifier_column));
 
                     // Ids already seen twice are skipped here, after the entity is built, so a
                     // third copy cannot be added back once both earlier copies were removed.
