@@ -869,9 +869,9 @@ namespace ConnectorDeltek
                     // staff later. A contact with no client id is not grouped.
                     if (!string.IsNullOrWhiteSpace(contact.ClientId))
                     {
-                        if (_company_staff.TryGetValue(contact.ClientId, out var exisiting_contacts))
+                        if (_company_staff.TryGetValue(contact.ClientId, out var existing_contacts))
                         {
-                            exisiting_contacts.Add((contact.Id, person));
+                            existing_contacts.Add((contact.Id, person));
                         }
                         else
                         {
@@ -1054,7 +1054,7 @@ namespace ConnectorDeltek
 
             if (_connector_run_type != ConnectorRunType.Manual) { _logger.LogMessage("Import projects started", LogLevel.Info); }
 
-            var deferred_project_types = service.GetCodeTableValues("CFGProjectType");
+            var project_types = service.GetCodeTableValues("CFGProjectType");
             var bad_ids = new List<string>();
 
             var filter = GenerateProjectFilter(service, filter_name, filter_value);
@@ -1106,12 +1106,12 @@ namespace ConnectorDeltek
 
                     if (!string.IsNullOrWhiteSpace(project.ProjectManagerId))
                     {
-                        if (_employees.TryGetValue(project.ProjectManagerId, out var supervisor))
+                        if (_employees.TryGetValue(project.ProjectManagerId, out var project_manager))
                         {
-                            wbs1.Attributes.Add(CreateAttrib("Project Manager", supervisor));
+                            wbs1.Attributes.Add(CreateAttrib("Project Manager", project_manager));
                             // Recorded so the "associated with imported jobs" option can limit
                             // contacts and companies to those referenced by projects.
-                            _associated_employees[project.ProjectManagerId] = supervisor;
+                            _associated_employees[project.ProjectManagerId] = project_manager;
                         }
                         else
                         {
@@ -1121,9 +1121,9 @@ namespace ConnectorDeltek
                             if (_connector_run_type == ConnectorRunType.Manual && IsSourceFieldMapped("Project Manager"))
                             {
                                 ImportEmployeeContacts(service, "Employee", project.ProjectManagerId);
-                                if (_employees.TryGetValue(project.ProjectManagerId, out var supervisor_emp))
+                                if (_employees.TryGetValue(project.ProjectManagerId, out var project_manager_emp))
                                 {
-                                    wbs1.Attributes.Add(CreateAttrib("Project Manager", supervisor_emp));
+                                    wbs1.Attributes.Add(CreateAttrib("Project Manager", project_manager_emp));
                                 }
                             }
                         }
@@ -1225,9 +1225,9 @@ namespace ConnectorDeltek
                             if (_connector_run_type == ConnectorRunType.Manual && IsSourceFieldMapped("Billing Contact"))
                             {
                                 ImportExternalContacts(service, "ContactID", project.BillingContactId);
-                                if (_external_contacts.TryGetValue(project.BillingContactId, out var contact_comp))
+                                if (_external_contacts.TryGetValue(project.BillingContactId, out var billing_contact))
                                 {
-                                    wbs1.Attributes.Add(CreateAttrib("Billing Contact", contact_comp));
+                                    wbs1.Attributes.Add(CreateAttrib("Billing Contact", billing_contact));
                                 }
                             }
                         }
@@ -1236,7 +1236,7 @@ namespace ConnectorDeltek
                     // Project type codes are turned into display text with the CFGProjectType code
                     // table, which is loaded once per call before paging starts. A code with no
                     // entry adds no Type attribute.
-                    if (project.ProjectType != null && deferred_project_types.TryGetValue(project.ProjectType, out var project_type))
+                    if (project.ProjectType != null && project_types.TryGetValue(project.ProjectType, out var project_type))
                     {
                         wbs1.Attributes.Add(CreateAttrib("Type", project_type));
                     }
